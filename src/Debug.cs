@@ -69,7 +69,7 @@ namespace HardCore
         /// </summary>
         public static void AddChannelEnum(Assembly assembly, string typeName)
         {
-            System.Type enumType = assembly.GetType(typeName);
+            Type enumType = assembly.GetType(typeName);
 
             if(enumType == null)
             {
